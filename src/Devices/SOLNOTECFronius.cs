@@ -378,11 +378,16 @@ namespace SOLNOTEC.Devices
                 if (handoff != null) handoff.Failed();
 
                 // Tested with ==, so the offline step runs once per run of failures. Clearing the
-                // serial then forces the next poll to read the inverter info again.
+                // serial then forces the next poll to read the inverter info again. The epoch is
+                // checked again under refreshLock, so a Link that ran meanwhile keeps its state.
                 if (pollingFailures == 3)
                 {
-                    setOffline(false);
-                    lock (refreshLock) clear();
+                    lock (refreshLock)
+                    {
+                        if (mark != epoch) return;
+                        setOffline(false);
+                        clear();
+                    }
                 }
             }
         }
@@ -440,10 +445,14 @@ namespace SOLNOTEC.Devices
                 }
 
                 // Runs while isLinked is still true, so setOffline still sends onUpdate for every
-                // sensor whose availability changes.
-                if (isLinked) setOffline(false);
+                // sensor whose availability changes. refreshLock keeps a refresh from changing the
+                // sensor lists meanwhile.
+                lock (refreshLock)
+                {
+                    if (isLinked) setOffline(false);
 
-                isLinked = false;
+                    isLinked = false;
+                }
             }
             catch (Exception ex)
             { onException?.Invoke("Dispose", ex); }
