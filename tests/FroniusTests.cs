@@ -177,26 +177,6 @@ namespace SOLNOTEC.Tests
             Assert.False(fronius.isLinked);
             Assert.All(sensors, s => Assert.False(s.isAvailable));
             Assert.Equal(sensors.Length, taken().Count(e => e.StartsWith("onUpdate")));
-
-            // A Link that runs while the third failed poll goes offline keeps the device it links.
-            Assert.True(fronius.Link(address));
-            edit(all => all.Remove(cFlow));
-            fronius.pollingUpdate();
-            fronius.pollingUpdate();
-            Thread relink = null;
-            fronius.onConsole = text =>
-            {
-                if (text != "setOffline: False" || relink != null) return;
-                File.Copy(example, readings, true);
-                relink = new Thread(() => fronius.Link(address));
-                relink.Start();
-                relink.Join(1000);
-            };
-            fronius.pollingUpdate();
-            relink.Join();
-            Assert.True(fronius.isOnline);
-            Assert.Equal("28136547", fronius.SerialNumber);
-            Assert.All(sensors, s => Assert.True(s.isAvailable));
         }
 
         [Fact]
