@@ -178,7 +178,7 @@ namespace SOLNOTEC.Devices
         private int  refreshEpoch;
 
         // status of the last request, 0 when nothing answered
-        private int  fallbackStatus;
+        private int  lastStatus;
 
         // a missing API version and a missing meter endpoint are only handled once per link
         private bool v1Logged;
@@ -525,17 +525,17 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>
-        /// Fetches a path and returns its Body.Data object, or null on any failure. fallbackStatus
+        /// Fetches a path and returns its Body.Data object, or null on any failure. lastStatus
         /// tells callers whether the gateway answered. When probing is true, failures are not
         /// logged.
         /// </summary>
-        private JObject fallbackTo(string uri, bool probing)
+        private JObject fetchData(string uri, bool probing)
         {
-            onConsole?.Invoke("fallbackTo: " + uri);
+            onConsole?.Invoke("fetchData: " + uri);
 
             // Stays 0 if no connection could be opened, so callers read that case as "nothing
             // answered".
-            fallbackStatus = 0;
+            lastStatus = 0;
 
             SOLNOTECHttp fetch = openHttp();
             if (fetch == null) return null;
@@ -552,7 +552,7 @@ namespace SOLNOTEC.Devices
                 ok       = fetch.Succeeded;
                 // Keeps the HTTP status even when the JSON or the API code later fails, for
                 // example 200, so callers can tell "answered but unusable" from "unreachable".
-                fallbackStatus = answered ? fetch.Status : 0;
+                lastStatus = answered ? fetch.Status : 0;
                 reason   = answered ? $"HTTP {fetch.Status}" : fetch.NoAnswerReason;
             }
 
@@ -591,16 +591,16 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("readInfo");
 
-            JObject info     = fallbackTo("solar_api/GetAPIVersion.cgi", false);
+            JObject info     = fetchData("solar_api/GetAPIVersion.cgi", false);
             if (info == null)
             {
                 // A status of 0 means no connection or no answer. refreshInverter reports that
                 // case as an invalid address.
-                if (fallbackStatus == 0) return null;
+                if (lastStatus == 0) return null;
 
                 // A 404 on the version request is reported once per link. v1Logged also stops
                 // refreshInverter from adding a second error.
-                if (fallbackStatus == 404 && !v1Logged)
+                if (lastStatus == 404 && !v1Logged)
                 {
                     v1Logged = true;
                     onError?.Invoke("SOLNOTECFronius: " + Address + " does not answer the API version request");
@@ -612,15 +612,15 @@ namespace SOLNOTEC.Devices
 
             FirmwareVersion  = SOLNOTECJson.text(info["CompilationVersion"], string.Empty) ?? string.Empty;
 
-            var  invData = fallbackTo("solar_api/v1/GetInverterInfo.cgi", false);
+            var  invData = fetchData("solar_api/v1/GetInverterInfo.cgi", false);
             // Keeps the same three-way meaning as the version request: answered with a failure
             // gives false, and no answer gives null.
-            if (invData == null) return fallbackStatus != 0 ? (bool?)false : null;
+            if (invData == null) return lastStatus != 0 ? (bool?)false : null;
 
             // The inverter that identifies the device is the one with the lowest numeric key among
             // entries that have a Type, so keys "2" and "1" pick "1".
             var  first   = invData.Properties().Where(p => p.Value?["Type"] != null)
-                                  .OrderBy(p => staleOrMissingFirst(p.Name)).FirstOrDefault();
+                                  .OrderBy(p => keyOrder(p.Name)).FirstOrDefault();
             if (first == null)
             {
                 onError?.Invoke("SOLNOTECFronius: " + Address + " answered with no inverter");
@@ -687,11 +687,11 @@ namespace SOLNOTEC.Devices
 
                 if (mark != epoch) return false;
 
-                JObject flow = fallbackTo("solar_api/v1/GetPowerFlowRealtimeData.fcgi", false);
+                JObject flow = fetchData("solar_api/v1/GetPowerFlowRealtimeData.fcgi", false);
                 if (flow == null || mark != epoch) return false;
 
-                upsertFromInverterInfo(flow, changed);
-                applyPowerFlow(changed);
+                applyPowerFlow(flow, changed);
+                applySystemMeter(changed);
             }
             catch (Exception ex)
             {
@@ -753,9 +753,9 @@ namespace SOLNOTEC.Devices
         /// sensor the first time its data appears, updates values and records each sensor reached
         /// in seenSensors.
         /// </summary>
-        private void upsertFromInverterInfo(JObject json, List<SOLNOTECBaseDevice> changed)
+        private void applyPowerFlow(JObject json, List<SOLNOTECBaseDevice> changed)
         {
-            onConsole?.Invoke("upsertFromInverterInfo");
+            onConsole?.Invoke("applyPowerFlow");
 
             var site        = json["Site"]      as JObject ?? new JObject();
             var data        = json["Inverters"] as JObject ?? new JObject();
@@ -778,7 +778,7 @@ namespace SOLNOTEC.Devices
 
             if (Production == null)
             {
-                Production             = upsertSensor("Production", "PV");
+                Production             = newSensor("Production", "PV");
                 Production.powerMeter.hasPower = true;
                 // The energy capability is fixed when the sensor is created, based on whether a
                 // total was present on that first pass.
@@ -797,8 +797,8 @@ namespace SOLNOTEC.Devices
             {
                 if (GridImport == null)
                 {
-                    GridImport  = upsertSensor("GridImport", "Import");
-                    GridExport  = upsertSensor("GridExport", "Export");
+                    GridImport  = newSensor("GridImport", "Import");
+                    GridExport  = newSensor("GridExport", "Export");
                     foreach (FroniusSensor sensor in new [] { GridImport, GridExport }) sensor.powerMeter.hasPower = true;
                 }
 
@@ -814,7 +814,7 @@ namespace SOLNOTEC.Devices
             {
                 if (HouseUse == null)
                 {
-                    HouseUse                          = upsertSensor("HouseUse", "site");
+                    HouseUse                          = newSensor("HouseUse", "site");
                     HouseUse.powerMeter.hasPower      = true;
                 }
 
@@ -828,7 +828,7 @@ namespace SOLNOTEC.Devices
             // with non-numeric keys last.
             List<JProperty>   strings = data.Properties()
                                             .Where(p => p.Value?["MinVoltage"] != null)
-                                            .OrderBy(p => staleOrMissingFirst(p.Name))
+                                            .OrderBy(p => keyOrder(p.Name))
                                             .ToList();
             double? pannels    = SOLNOTECJson.number(site["E_Day"]);
 
@@ -841,7 +841,7 @@ namespace SOLNOTEC.Devices
                 if (register == null)
                 {
                     // The caption carries the key only when there are several such entries.
-                    register                   = upsertSensor(caption, strings.Count > 1 ? $" #{item.Name}" : " PV");
+                    register                   = newSensor(caption, strings.Count > 1 ? $" #{item.Name}" : " PV");
                     register.hasBatteryLevel   = true;
                     Batteries.Add(register);
                 }
@@ -870,7 +870,7 @@ namespace SOLNOTEC.Devices
                 FroniusSensor  device    = Meters.FirstOrDefault(m => m.SerialNumber == caption);
                 if (device == null)
                 {
-                    device       = upsertSensor(caption, thing.Length > 0 ? thing : "Meter " + meter.Name);
+                    device       = newSensor(caption, thing.Length > 0 ? thing : "Meter " + meter.Name);
                     device.powerMeter.hasPower = true;
                     Meters.Add(device);
                 }
@@ -888,18 +888,18 @@ namespace SOLNOTEC.Devices
         /// Adds values from the system meter endpoint to the grid and house sensors. The endpoint
         /// is treated as absent for the rest of the link once it returns 404.
         /// </summary>
-        private void applyPowerFlow(List<SOLNOTECBaseDevice> changed)
+        private void applySystemMeter(List<SOLNOTECBaseDevice> changed)
         {
-            onConsole?.Invoke("applyPowerFlow: " + v2Logged);
+            onConsole?.Invoke("applySystemMeter: " + v2Logged);
 
             // Skipped when nothing could receive the values, because neither a grid nor a house
             // sensor exists yet.
             if (v2Logged || GridImport == null && HouseUse == null) return;
 
-            var power = fallbackTo("solar_api/v1/GetMeterRealtimeData.cgi?Scope=System", true);
+            var power = fetchData("solar_api/v1/GetMeterRealtimeData.cgi?Scope=System", true);
             // Only a 404 marks the endpoint as absent. Other failures are retried on the next
             // refresh.
-            if (power == null) { if (fallbackStatus == 404) v2Logged = true; return; }
+            if (power == null) { if (lastStatus == 404) v2Logged = true; return; }
 
             foreach (JProperty property in power.Properties())
             {
@@ -933,7 +933,7 @@ namespace SOLNOTEC.Devices
         /// Numeric keys sort by value and any other key sorts last, so "10", "2" and "x" order as
         /// "2", "10", "x".
         /// </summary>
-        private static int   staleOrMissingFirst(string key) { int n; return int.TryParse(key, out n) ? n : int.MaxValue; }
+        private static int   keyOrder(string key) { int n; return int.TryParse(key, out n) ? n : int.MaxValue; }
 
         /// <summary>
         /// Keeps the last six characters, and keeps shorter serials whole.
@@ -955,9 +955,9 @@ namespace SOLNOTEC.Devices
         /// Always creates a new sensor. Callers store it in its field or list, and that stored copy
         /// is what makes it found again on later passes.
         /// </summary>
-        private FroniusSensor upsertSensor(string serial, string caption)
+        private FroniusSensor newSensor(string serial, string caption)
         {
-            onConsole?.Invoke("upsertSensor: " + serial);
+            onConsole?.Invoke("newSensor: " + serial);
 
             return new FroniusSensor(this, serial, caption) { onConsole = onConsole };
         }
