@@ -385,7 +385,7 @@ namespace SOLNOTEC.Devices
                     lock (refreshLock)
                     {
                         if (mark != epoch) return;
-                        setOffline(false);
+                        setOnline(false);
                         clear();
                     }
                 }
@@ -444,12 +444,12 @@ namespace SOLNOTEC.Devices
                     if (http     != null) { http.onException = null; http.Dispose(); http = null; }
                 }
 
-                // Runs while isLinked is still true, so setOffline still sends onUpdate for every
+                // Runs while isLinked is still true, so setOnline still sends onUpdate for every
                 // sensor whose availability changes. refreshLock keeps a refresh from changing the
                 // sensor lists meanwhile.
                 lock (refreshLock)
                 {
-                    if (isLinked) setOffline(false);
+                    if (isLinked) setOnline(false);
 
                     isLinked = false;
                 }
@@ -980,17 +980,17 @@ namespace SOLNOTEC.Devices
         /// Passing false also clears isOnline. A sensor's onUpdate is only sent while linked, so
         /// changes made before the first successful link stay silent.
         /// </summary>
-        private void setOffline(bool _online)
+        private void setOnline(bool online)
         {
-            onConsole?.Invoke("setOffline: " + _online);
+            onConsole?.Invoke("setOnline: " + online);
 
-            if (!_online) isOnline = false;
+            if (!online) isOnline = false;
 
             foreach (FroniusSensor sensor in AllSensors().ToList())
             {
-                if (sensor.isAvailable != _online)
+                if (sensor.isAvailable != online)
                 {
-                    sensor.isAvailable = _online;
+                    sensor.isAvailable = online;
                     if (isLinked) onUpdate?.Invoke(sensor);
                 }
             }
