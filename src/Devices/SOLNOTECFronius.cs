@@ -181,8 +181,8 @@ namespace SOLNOTEC.Devices
         private int  lastStatus;
 
         // a missing API version and a missing meter endpoint are only handled once per link
-        private bool v1Logged;
-        private bool v2Logged;
+        private bool versionErrorLogged;
+        private bool systemMeterAbsent;
 
         // the scheme captured in Link is reused for the value refresh
         private string urlScheme = "http";
@@ -191,7 +191,7 @@ namespace SOLNOTEC.Devices
         /// Sensor IDs already announced through onAdd. Link clears it, so sensors kept from an
         /// earlier link are announced again.
         /// </summary>
-        private readonly HashSet<string> announcedSerials  = new HashSet<string>();
+        private readonly HashSet<string> announcedIds  = new HashSet<string>();
         /// <summary>
         /// Filled during one refresh with every sensor that the gateway data reached. Afterwards,
         /// any sensor not in it is marked unavailable.
@@ -248,14 +248,14 @@ namespace SOLNOTEC.Devices
 
                 pollingFailures = 0;
                 // Resetting SerialNumber in clear makes the first refresh read the inverter info
-                // again, and the cleared v1Logged and v2Logged flags let their one-time handling
-                // repeat for this link.
+                // again, and clearing versionErrorLogged and systemMeterAbsent lets their one-time
+                // handling repeat for this link.
                 lock (refreshLock)
                 {
-                    v1Logged = false;
-                    v2Logged = false;
+                    versionErrorLogged = false;
+                    systemMeterAbsent = false;
                     clear();
-                    announcedSerials.Clear();
+                    announcedIds.Clear();
                 }
 
                 int mark;
@@ -598,11 +598,11 @@ namespace SOLNOTEC.Devices
                 // case as an invalid address.
                 if (lastStatus == 0) return null;
 
-                // A 404 on the version request is reported once per link. v1Logged also stops
-                // refreshInverter from adding a second error.
-                if (lastStatus == 404 && !v1Logged)
+                // A 404 on the version request is reported once per link. versionErrorLogged also
+                // stops refreshInverter from adding a second error.
+                if (lastStatus == 404 && !versionErrorLogged)
                 {
-                    v1Logged = true;
+                    versionErrorLogged = true;
                     onError?.Invoke("SOLNOTECFronius: " + Address + " does not answer the API version request");
                 }
                 return false;
@@ -680,7 +680,7 @@ namespace SOLNOTEC.Devices
                         // non-Fronius gets an error only if the 404 case did not already report
                         // one.
                         if (!info.HasValue)  onInvalidIP?.Invoke();
-                        else if (!v1Logged)  onError?.Invoke("SOLNOTECFronius: " + Address + " did not answer as a Fronius");
+                        else if (!versionErrorLogged)  onError?.Invoke("SOLNOTECFronius: " + Address + " did not answer as a Fronius");
                         return false;
                     }
                 }
@@ -719,8 +719,8 @@ namespace SOLNOTEC.Devices
 
             // Sensors created during this pass have IDs not yet announced. They are collected
             // before the availability loop so that they get onAdd instead of onUpdate.
-            List<FroniusSensor> sensors = AllSensors().Where(s => !announcedSerials.Contains(s.ID)).ToList();
-            foreach (FroniusSensor sensor in sensors) announcedSerials.Add(sensor.ID);
+            List<FroniusSensor> sensors = AllSensors().Where(s => !announcedIds.Contains(s.ID)).ToList();
+            foreach (FroniusSensor sensor in sensors) announcedIds.Add(sensor.ID);
             // Sensors reached this pass become available and the others unavailable. Only the ones
             // that change are queued for onUpdate.
             foreach (FroniusSensor sensor in AllSensors().ToList())
@@ -890,16 +890,16 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private void applySystemMeter(List<SOLNOTECBaseDevice> changed)
         {
-            onConsole?.Invoke("applySystemMeter: " + v2Logged);
+            onConsole?.Invoke("applySystemMeter: " + systemMeterAbsent);
 
             // Skipped when nothing could receive the values, because neither a grid nor a house
             // sensor exists yet.
-            if (v2Logged || GridImport == null && HouseUse == null) return;
+            if (systemMeterAbsent || GridImport == null && HouseUse == null) return;
 
             var power = fetchData("solar_api/v1/GetMeterRealtimeData.cgi?Scope=System", true);
             // Only a 404 marks the endpoint as absent. Other failures are retried on the next
             // refresh.
-            if (power == null) { if (lastStatus == 404) v2Logged = true; return; }
+            if (power == null) { if (lastStatus == 404) systemMeterAbsent = true; return; }
 
             foreach (JProperty property in power.Properties())
             {
