@@ -591,8 +591,8 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("readInfo");
 
-            JObject info     = fetchData("solar_api/GetAPIVersion.cgi", false);
-            if (info == null)
+            JObject version = fetchData("solar_api/GetAPIVersion.cgi", false);
+            if (version == null)
             {
                 // A status of 0 means no connection or no answer. refreshInverter reports that
                 // case as an invalid address.
@@ -608,9 +608,9 @@ namespace SOLNOTEC.Devices
                 return false;
             }
 
-            if (SOLNOTECJson.number(info["APIVersion"]) != 1) return false;
+            if (SOLNOTECJson.number(version["APIVersion"]) != 1) return false;
 
-            FirmwareVersion  = SOLNOTECJson.text(info["CompilationVersion"], string.Empty) ?? string.Empty;
+            FirmwareVersion  = SOLNOTECJson.text(version["CompilationVersion"], string.Empty) ?? string.Empty;
 
             var  invData = fetchData("solar_api/v1/GetInverterInfo.cgi", false);
             // Keeps the same three-way meaning as the version request: answered with a failure
@@ -634,7 +634,7 @@ namespace SOLNOTEC.Devices
             isGen24       = gen == 1;
 
             string serial = SOLNOTECJson.text(first.Value["UniqueID"], string.Empty) ?? string.Empty;
-            string type   = decode(SOLNOTECJson.text(first.Value["CustomName"], string.Empty) ?? string.Empty).Trim();
+            string customName = decode(SOLNOTECJson.text(first.Value["CustomName"], string.Empty) ?? string.Empty).Trim();
 
             SerialNumber  = serial;
             // For example, three inverters that are not Gen24 give "3 Inverters", and a single
@@ -642,7 +642,7 @@ namespace SOLNOTEC.Devices
             Model         = isGen24 ? "Gen24" : Inverters > 1 ? $"{Inverters} Inverters" : $"Inverter {gen}";
             // Without a custom name, the last six characters of the serial are used, so serial
             // "28136547" gives "Fronius 136547".
-            Name          = type.Length > 0 ? $"Fronius {type}" : $"Fronius {shortSerial(serial)}";
+            Name          = customName.Length > 0 ? $"Fronius {customName}" : $"Fronius {shortSerial(serial)}";
             onConsole?.Invoke(string.Format("{0} serial={1} deviceClass={2} inverters={3} firmware={4}", Name, serial, gen, Inverters, FirmwareVersion));
 
             return true;
@@ -762,9 +762,9 @@ namespace SOLNOTEC.Devices
 
             Mode            = SOLNOTECJson.text(site["Mode"], string.Empty) ?? string.Empty;
 
-            double? production = SOLNOTECJson.number(site["P_PV"]);
-            double? e_total    = SOLNOTECJson.number(site["E_Total"]);
-            if (!e_total.HasValue)
+            double? pvPower     = SOLNOTECJson.number(site["P_PV"]);
+            double? energyTotal = SOLNOTECJson.number(site["E_Total"]);
+            if (!energyTotal.HasValue)
             {
                 List<double?> totals = data.Properties()
                                            .Select(p => SOLNOTECJson.number((p.Value as JObject)?["E_Total"]))
@@ -773,7 +773,7 @@ namespace SOLNOTEC.Devices
                 // The per-inverter sum replaces a missing site total only when every counted
                 // inverter reported one. For example, two inverters with 1500000 and 2500000 give
                 // 4000000.
-                if (totals.Count > 0 && totals.Count >= Inverters) e_total = totals.Sum(v => v.Value);
+                if (totals.Count > 0 && totals.Count >= Inverters) energyTotal = totals.Sum(v => v.Value);
             }
 
             if (Production == null)
@@ -782,13 +782,13 @@ namespace SOLNOTEC.Devices
                 Production.powerMeter.hasPower = true;
                 // The energy capability is fixed when the sensor is created, based on whether a
                 // total was present on that first pass.
-                Production.powerMeter.hasEnergy = e_total.HasValue;
+                Production.powerMeter.hasEnergy = energyTotal.HasValue;
             }
 
             // The energy total is divided by 1000 and rounded to two places, so 1234567 gives
             // 1234.57. A missing P_PV reports 0 W.
-            double? production_kwh = e_total.HasValue ? Math.Round(e_total.Value / 1000.0, 2) : (double?)null;
-            if (Production.set(Math.Max(0, Math.Round(production ?? 0)), production_kwh)) changed.Add(Production);
+            double? productionKwh = energyTotal.HasValue ? Math.Round(energyTotal.Value / 1000.0, 2) : (double?)null;
+            if (Production.set(Math.Max(0, Math.Round(pvPower ?? 0)), productionKwh)) changed.Add(Production);
             seenSensors.Add(Production);
 
             // The grid pair is created and seen only when P_Grid is present, so if it later
@@ -830,29 +830,29 @@ namespace SOLNOTEC.Devices
                                             .Where(p => p.Value?["MinVoltage"] != null)
                                             .OrderBy(p => keyOrder(p.Name))
                                             .ToList();
-            double? pannels    = SOLNOTECJson.number(site["E_Day"]);
+            double? dayEnergy = SOLNOTECJson.number(site["E_Day"]);
 
             foreach (JProperty item in strings)
             {
-                string       caption = $"string-{item.Name}";
-                // Existing sensors are found by their SerialNumber matching the caption built from
+                string       serial = $"string-{item.Name}";
+                // Existing sensors are found by their SerialNumber matching the serial built from
                 // the entry key.
-                FroniusSensor register   = Batteries.FirstOrDefault(b => b.SerialNumber == caption);
-                if (register == null)
+                FroniusSensor battery = Batteries.FirstOrDefault(b => b.SerialNumber == serial);
+                if (battery == null)
                 {
                     // The caption carries the key only when there are several such entries.
-                    register                   = newSensor(caption, strings.Count > 1 ? $" #{item.Name}" : " PV");
-                    register.hasBatteryLevel   = true;
-                    Batteries.Add(register);
+                    battery                   = newSensor(serial, strings.Count > 1 ? $" #{item.Name}" : " PV");
+                    battery.hasBatteryLevel   = true;
+                    Batteries.Add(battery);
                 }
 
                 // The site E_Day value, negated, is passed only when there is exactly one such
                 // entry. With several entries that argument is null.
-                if (register.set(SOLNOTECJson.number(item.Value["Energy_Real_WAC_Sum_Produced"]), strings.Count == 1 ? -(pannels ?? 0) : (double?)null,
-                                 SOLNOTECJson.text(item.Value["Parent"])))
-                    changed.Add(register);
+                if (battery.set(SOLNOTECJson.number(item.Value["Energy_Real_WAC_Sum_Produced"]), strings.Count == 1 ? -(dayEnergy ?? 0) : (double?)null,
+                                SOLNOTECJson.text(item.Value["Parent"])))
+                    changed.Add(battery);
 
-                seenSensors.Add(register);
+                seenSensors.Add(battery);
             }
 
             foreach (JProperty meter in (json["Meter"] as JObject ?? new JObject()).Properties())
@@ -861,23 +861,23 @@ namespace SOLNOTEC.Devices
                 // missing one counts as 0) or a model of "Inverter" ignoring spaces.
                 if (!(meter.Value is JObject body))   continue;
 
-                double  scope   = SOLNOTECJson.number(body["Meter_Location_Current"]) ?? 0;
-                double? reading = SOLNOTECJson.number(body["PowerReal_P_Sum"]);
-                string  thing   = (SOLNOTECJson.text(body["Model"], string.Empty) ?? string.Empty).Trim();
-                if (!reading.HasValue || scope < 3 || thing.Replace(" ", string.Empty) == "Inverter") continue;
+                double  location = SOLNOTECJson.number(body["Meter_Location_Current"]) ?? 0;
+                double? reading  = SOLNOTECJson.number(body["PowerReal_P_Sum"]);
+                string  model    = (SOLNOTECJson.text(body["Model"], string.Empty) ?? string.Empty).Trim();
+                if (!reading.HasValue || location < 3 || model.Replace(" ", string.Empty) == "Inverter") continue;
 
-                string         caption   = "Meter-" + meter.Name;
-                FroniusSensor  device    = Meters.FirstOrDefault(m => m.SerialNumber == caption);
+                string         serial    = "Meter-" + meter.Name;
+                FroniusSensor  device    = Meters.FirstOrDefault(m => m.SerialNumber == serial);
                 if (device == null)
                 {
-                    device       = newSensor(caption, thing.Length > 0 ? thing : "Meter " + meter.Name);
+                    device       = newSensor(serial, model.Length > 0 ? model : "Meter " + meter.Name);
                     device.powerMeter.hasPower = true;
                     Meters.Add(device);
                 }
 
                 // Locations of 256 and above flip the sign, so reading -300 at location 256
                 // reports 300 W, while the same reading at location 3 clamps to 0.
-                double  w   = scope >= 256 ? -reading.Value : reading.Value;
+                double  w   = location >= 256 ? -reading.Value : reading.Value;
                 if (device.set(Math.Max(0, Math.Round(w)), null)) changed.Add(device);
                 seenSensors.Add(device);
             }
@@ -896,12 +896,12 @@ namespace SOLNOTEC.Devices
             // sensor exists yet.
             if (systemMeterAbsent || GridImport == null && HouseUse == null) return;
 
-            var power = fetchData("solar_api/v1/GetMeterRealtimeData.cgi?Scope=System", true);
+            var system = fetchData("solar_api/v1/GetMeterRealtimeData.cgi?Scope=System", true);
             // Only a 404 marks the endpoint as absent. Other failures are retried on the next
             // refresh.
-            if (power == null) { if (lastStatus == 404) systemMeterAbsent = true; return; }
+            if (system == null) { if (lastStatus == 404) systemMeterAbsent = true; return; }
 
-            foreach (JProperty property in power.Properties())
+            foreach (JProperty property in system.Properties())
             {
                 if (!(property.Value is JObject reading))   continue;
 
@@ -914,14 +914,14 @@ namespace SOLNOTEC.Devices
                 if (SOLNOTECJson.number(reading["BusType"]) == 0) continue;
 
                 double? w = SOLNOTECJson.number(reading["Grid_PAC"]);
-                double? d = SOLNOTECJson.number(reading["Grid_Total"]);
+                double? total = SOLNOTECJson.number(reading["Grid_Total"]);
 
                 if (type == 0)
                 {
                     if (GridImport != null && w != null && GridImport.set(Math.Round(w.Value / 1000.0, 2))) changed.Add(GridImport);
-                    if (GridExport != null && d != null && GridExport.set(Math.Round(d.Value / 1000.0, 2))) changed.Add(GridExport);
+                    if (GridExport != null && total != null && GridExport.set(Math.Round(total.Value / 1000.0, 2))) changed.Add(GridExport);
                 }
-                else if (HouseUse != null && d != null && HouseUse.set(Math.Round(d.Value / 1000.0, 2)))
+                else if (HouseUse != null && total != null && HouseUse.set(Math.Round(total.Value / 1000.0, 2)))
                     changed.Add(HouseUse);
 
                 // Only the first entry that passes the checks is applied.
