@@ -612,7 +612,7 @@ namespace SOLNOTEC.Devices
 
             FirmwareVersion  = SOLNOTECJson.text(version["CompilationVersion"], string.Empty) ?? string.Empty;
 
-            var  invData = fetchData("solar_api/v1/GetInverterInfo.cgi", false);
+            var  invData = fetchData(cBase + "GetInverterInfo.cgi", false);
             // Keeps the same three-way meaning as the version request: answered with a failure
             // gives false, and no answer gives null.
             if (invData == null) return lastStatus != 0 ? (bool?)false : null;
@@ -687,7 +687,7 @@ namespace SOLNOTEC.Devices
 
                 if (mark != epoch) return false;
 
-                JObject flow = fetchData("solar_api/v1/GetPowerFlowRealtimeData.fcgi", false);
+                JObject flow = fetchData(cBase + "GetPowerFlowRealtimeData.fcgi", false);
                 if (flow == null || mark != epoch) return false;
 
                 applyPowerFlow(flow, changed);
@@ -896,7 +896,7 @@ namespace SOLNOTEC.Devices
             // sensor exists yet.
             if (systemMeterAbsent || GridImport == null && HouseUse == null) return;
 
-            var system = fetchData("solar_api/v1/GetMeterRealtimeData.cgi?Scope=System", true);
+            var system = fetchData(cBase + "GetMeterRealtimeData.cgi?Scope=System", true);
             // Only a 404 marks the endpoint as absent. Other failures are retried on the next
             // refresh.
             if (system == null) { if (lastStatus == 404) systemMeterAbsent = true; return; }
