@@ -248,8 +248,8 @@ namespace SOLNOTEC.Devices
 
                 pollingFailures = 0;
                 // Resetting SerialNumber in clear makes the first refresh read the inverter info
-                // again, and clearing versionErrorLogged and systemMeterAbsent lets their one-time
-                // handling repeat for this link.
+                // again, and the cleared versionErrorLogged and systemMeterAbsent flags let their one-time handling
+                // repeat for this link.
                 lock (refreshLock)
                 {
                     versionErrorLogged = false;
@@ -598,8 +598,8 @@ namespace SOLNOTEC.Devices
                 // case as an invalid address.
                 if (lastStatus == 0) return null;
 
-                // A 404 on the version request is reported once per link. versionErrorLogged also
-                // stops refreshInverter from adding a second error.
+                // A 404 on the version request is reported once per link. versionErrorLogged also stops
+                // refreshInverter from adding a second error.
                 if (lastStatus == 404 && !versionErrorLogged)
                 {
                     versionErrorLogged = true;
@@ -862,8 +862,8 @@ namespace SOLNOTEC.Devices
                 if (!(meter.Value is JObject body))   continue;
 
                 double  location = SOLNOTECJson.number(body["Meter_Location_Current"]) ?? 0;
-                double? reading  = SOLNOTECJson.number(body["PowerReal_P_Sum"]);
-                string  model    = (SOLNOTECJson.text(body["Model"], string.Empty) ?? string.Empty).Trim();
+                double? reading = SOLNOTECJson.number(body["PowerReal_P_Sum"]);
+                string  model   = (SOLNOTECJson.text(body["Model"], string.Empty) ?? string.Empty).Trim();
                 if (!reading.HasValue || location < 3 || model.Replace(" ", string.Empty) == "Inverter") continue;
 
                 string         serial    = "Meter-" + meter.Name;
